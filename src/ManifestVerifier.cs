@@ -77,7 +77,7 @@ public sealed class ManifestVerifier
         if (kid is not null && !_keys.Any(k => k.Kid == kid))
             throw new ManifestException(ManifestError.UnknownKey,
                 $"o manifesto foi assinado pela chave '{kid}', desconhecida deste launcher " +
-                $"(atualize o launcher)");
+                "(atualize o launcher)");
         if (!IsValid(manifestBytes, signature, kid))
             throw new ManifestException(ManifestError.BadSignature,
                 "assinatura do manifesto invalida: o manifesto foi adulterado ou nao e do Dark Memory");
@@ -105,7 +105,7 @@ public sealed class ManifestVerifier
         // and not a parse error.
         if (schema != 1)
             throw new ManifestException(ManifestError.UnsupportedSchema,
-                $"schema {schema} desconhecido (este launcher entende o {1}); atualize o launcher");
+                $"schema {schema} desconhecido (este launcher entende o 1); atualize o launcher");
 
         var manifest = Manifest.Parse(manifestBytes);
         manifest.Validate();
