@@ -28,7 +28,7 @@ public sealed class ManifestVerifier
             // never shows up later as a plain bad signature.
             ec.ImportSubjectPublicKeyInfo(key.Spki, out _);
             if (ec.KeySize != 256 ||
-                ec.ExportParameters(false).Curve.Oid.Value != "1.2.840.10045.3.1.7")
+                ec.ExportParameters(false).Curve.Oid.Value != ECCurve.NamedCurves.nistP256.Oid.Value)
                 throw new ArgumentException($"a chave '{key.Kid}' nao e ECDSA P-256");
         }
     }
